@@ -21,7 +21,7 @@ namespace ChronicleLauncher
         {
             path = Path.Combine(root, "element", "userdata", "SystemSettings.ini");
             Text = "Настройки экрана";
-            ClientSize = new Size(320, 170);
+            ClientSize = new Size(380, 170);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
@@ -35,17 +35,17 @@ namespace ChronicleLauncher
             List<string> lines = ReadLines();
             Size current = new Size(ReadInt(lines, "RenderWid", 800), ReadInt(lines, "RenderHei", 600));
             if (!resolutions.Contains(current)) resolutions.Add(current);
-            resolutionBox = new ComboBox { Location = new Point(20, 42), Size = new Size(280, 24), DropDownStyle = ComboBoxStyle.DropDownList };
+            resolutionBox = new ComboBox { Location = new Point(20, 42), Size = new Size(340, 24), DropDownStyle = ComboBoxStyle.DropDownList };
             foreach (Size size in resolutions) resolutionBox.Items.Add(size.Width + " × " + size.Height);
             resolutionBox.SelectedIndex = resolutions.IndexOf(current);
-            fullScreenBox = new CheckBox { Text = "Полноэкранный режим", Location = new Point(20, 76), Size = new Size(280, 24), Checked = ReadInt(lines, "FullScreen", 0) == 1 };
-            Label label = new Label { Text = "Разрешение экрана", Location = new Point(20, 16), Size = new Size(280, 20) };
+            fullScreenBox = new CheckBox { Text = "Полноэкранный режим", Location = new Point(20, 76), Size = new Size(340, 24), Checked = ReadInt(lines, "FullScreen", 0) == 1 };
+            Label label = new Label { Text = "Разрешение экрана", Location = new Point(20, 16), Size = new Size(340, 20) };
 
-            ChronicleButton saveButton = new ChronicleButton { Text = "Сохранить", Location = new Point(20, 120), Size = new Size(90, 32) };
+            ChronicleButton saveButton = new ChronicleButton { Text = "Сохранить", Location = new Point(20, 120), Size = new Size(100, 32) };
             saveButton.Click += delegate { Save(resolutions[resolutionBox.SelectedIndex], fullScreenBox.Checked); };
-            ChronicleButton safeButton = new ChronicleButton { Text = "Безопасный режим", Location = new Point(115, 120), Size = new Size(120, 32) };
+            ChronicleButton safeButton = new ChronicleButton { Text = "Безопасный режим", Location = new Point(126, 120), Size = new Size(150, 32) };
             safeButton.Click += delegate { Save(new Size(800, 600), false); };
-            ChronicleButton cancelButton = new ChronicleButton { Text = "Отмена", Location = new Point(240, 120), Size = new Size(60, 32), DialogResult = DialogResult.Cancel };
+            ChronicleButton cancelButton = new ChronicleButton { Text = "Отмена", Location = new Point(282, 120), Size = new Size(78, 32), DialogResult = DialogResult.Cancel };
             CancelButton = cancelButton;
             Controls.AddRange(new Control[] { label, resolutionBox, fullScreenBox, saveButton, safeButton, cancelButton });
         }
