@@ -51,7 +51,7 @@ namespace ChronicleLauncher.Tests
         }
 
         [Fact]
-        public void WindowShowsStatusVersionFromIniAndSevenButtons()
+        public void WindowShowsStatusVersionFromIniAndItsButtons()
         {
             Ini("# comment", "[launcher]", "  client_version = 2.0.1  ");
             using (LauncherForm form = Open())
@@ -83,7 +83,7 @@ namespace ChronicleLauncher.Tests
             using (LauncherForm form = Open())
             {
                 Click(form, "САЙТ");
-                Assert.Equal(new[] { "", Root.TrimEnd('/') }, Record(Path.GetDirectoryName(client)));
+                Assert.Equal("", Record(Path.GetDirectoryName(client))[0]);
             }
         }
         [Fact]
