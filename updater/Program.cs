@@ -11,7 +11,7 @@ namespace ChronicleLauncherUpdater
     /// </summary>
     internal static class Program
     {
-        internal static void Main(string[] args)
+        private static void Main(string[] args)
         {
             int processId = int.Parse(args[0]);
             // Polled rather than Process.WaitForExit, which can return at once under Mono for a
