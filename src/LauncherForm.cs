@@ -46,10 +46,10 @@ namespace ChronicleLauncher
                 BackgroundImage = Image.FromStream(resourceStream);
             BackgroundImageLayout = ImageLayout.Stretch;
 
-            // Drawn 3 px right and below title2 in semi-transparent black, so it shows as a drop
-            // shadow; title2 is added before it, which puts it in front.
-            Label title = CreateLabel("Perfect World", new Point(358, 37), new Size(360, 56), Color.FromArgb(160, 0, 0, 0), 34, FontStyle.Bold | FontStyle.Italic, ContentAlignment.MiddleLeft);
-            Label title2 = CreateLabel("Perfect World", new Point(355, 34), new Size(360, 56), Color.FromArgb(255, 231, 189, 84), 34, FontStyle.Bold | FontStyle.Italic, ContentAlignment.MiddleLeft);
+            // Drawn 3 px right and below title in semi-transparent black, so it shows as a drop
+            // shadow; title is added before it, which puts it in front.
+            Label titleShadow = CreateLabel("Perfect World", new Point(358, 37), new Size(360, 56), Color.FromArgb(160, 0, 0, 0), 34, FontStyle.Bold | FontStyle.Italic, ContentAlignment.MiddleLeft);
+            Label title = CreateLabel("Perfect World", new Point(355, 34), new Size(360, 56), Color.FromArgb(255, 231, 189, 84), 34, FontStyle.Bold | FontStyle.Italic, ContentAlignment.MiddleLeft);
             Label subtitle = CreateLabel("C H R O N I C L E", new Point(410, 88), new Size(260, 25), Color.FromArgb(255, 248, 226, 163), 12, FontStyle.Bold, ContentAlignment.MiddleLeft);
 
             Panel panel = new Panel { Location = new Point(27, 320), Size = new Size(226, 250), BackColor = Color.FromArgb(220, 28, 17, 9) };
@@ -74,7 +74,7 @@ namespace ChronicleLauncher
             Label body = CreateLabel("Добро пожаловать в Perfect World: Chronicle!\r\n\r\nМир открыт. Перед входом используйте «Обновить». Если после изменения разрешения появился чёрный экран — выберите безопасный режим в настройках экрана.", new Point(325, 398), new Size(540, 115), Color.FromArgb(82, 47, 25), 11f, FontStyle.Regular, ContentAlignment.TopLeft);
             Label footer = CreateLabel("Perfect World: Chronicle — возвращение к истокам Идеального мира", new Point(80, 594), new Size(800, 20), Color.FromArgb(244, 218, 143), 8.5f, FontStyle.Regular, ContentAlignment.MiddleCenter);
 
-            Controls.AddRange(new Control[] { title2, title, subtitle, panel, welcome, body, footer });
+            Controls.AddRange(new Control[] { title, titleShadow, subtitle, panel, welcome, body, footer });
 
             worker = new BackgroundWorker { WorkerReportsProgress = true };
             worker.DoWork += WorkerDoWork;
