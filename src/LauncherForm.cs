@@ -182,11 +182,11 @@ namespace ChronicleLauncher
 
             string updater = Path.Combine(root, "ChronicleLauncherUpdater.exe");
             if (!File.Exists(updater)) throw new FileNotFoundException("Не найден модуль обновления launcher.", updater);
-            string current_path = Assembly.GetExecutingAssembly().Location;
+            string currentPath = Assembly.GetExecutingAssembly().Location;
             ProcessStartInfo info = new ProcessStartInfo
             {
                 FileName = updater,
-                Arguments = Process.GetCurrentProcess().Id + " \"" + current_path + "\" \"" + staged + "\"",
+                Arguments = Process.GetCurrentProcess().Id + " \"" + currentPath + "\" \"" + staged + "\"",
                 WorkingDirectory = root,
                 UseShellExecute = true
             };
