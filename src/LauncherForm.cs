@@ -171,10 +171,9 @@ namespace ChronicleLauncher
             Uri downloadUri = new Uri(baseUri, "ChronicleLauncher.exe");
             string staged = Path.Combine(root, "ChronicleLauncher.new.exe");
             using (WebClient downloader = NewClient()) downloader.DownloadFile(downloadUri, staged);
-            FileInfo stagedInfo = new FileInfo(staged);
             // Size is compared before hashing so a truncated download fails without reading the
             // file; the manifest hash is upper-cased because Hash returns upper-case hex.
-            if (stagedInfo.Length != expectedSize || Hash(staged) != parts[1].ToUpperInvariant())
+            if (new FileInfo(staged).Length != expectedSize || Hash(staged) != parts[1].ToUpperInvariant())
             {
                 File.Delete(staged);
                 throw new InvalidDataException("Проверка нового launcher не пройдена.");
@@ -282,8 +281,7 @@ namespace ChronicleLauncher
                     throw new InvalidDataException("Некорректная строка манифеста: " + line);
                 // Hashes are stored in upper case to match the form Hash returns, so manifest case
                 // does not matter.
-                ManifestEntry entry = new ManifestEntry { Sha256 = parts[0].ToUpperInvariant(), Size = size, RelativePath = parts[2].Trim() };
-                result.Add(entry);
+                result.Add(new ManifestEntry { Sha256 = parts[0].ToUpperInvariant(), Size = size, RelativePath = parts[2].Trim() });
             }
             return result;
         }
@@ -307,8 +305,7 @@ namespace ChronicleLauncher
             try
             {
                 using (WebClient client = NewClient()) client.DownloadFile(source, temp);
-                FileInfo info = new FileInfo(temp);
-                if (info.Length != entry.Size || Hash(temp) != entry.Sha256)
+                if (new FileInfo(temp).Length != entry.Size || Hash(temp) != entry.Sha256)
                     throw new InvalidDataException("Контрольная сумма не совпала: " + entry.RelativePath);
                 // File.Replace is used when the target exists and File.Move when it does not; both
                 // put the verified file in place.
